@@ -22,6 +22,9 @@ namespace CombinedPrintScheduler
 {
     public partial class MainWindow : Window
     {
+        // Hides FrameworkElement.Resources so that Resources.X below reads the localized strings.
+        private new class Resources : Properties.Resources { }
+
         // ── AUTOCAD SHARED STATE ──────────────────────────────────────────────
         private readonly List<DwgFileEntry> _dwgFiles = new List<DwgFileEntry>();
         private List<(string version, string path, string displayName)> _acadInstallations;
@@ -204,7 +207,7 @@ namespace CombinedPrintScheduler
             {
                 // The language is saved before the prompt, so choosing No still applies it on the
                 // next manual start.
-                Process.Start(Assembly.GetEntryAssembly().Location);
+                Process.Start(Environment.ProcessPath);
                 Application.Current.Shutdown();
             }
         }
@@ -679,7 +682,7 @@ namespace CombinedPrintScheduler
             Log(string.Format(Resources.Log_FirstRun, _combinedScheduledTime), Colors.LightGreen);
             SetStatus(string.Format(Resources.Status_Schedule, _combinedScheduleInfo.Describe()));
 
-            if (_combinedScheduleInfo.Kind != ScheduleKind.Once)
+            if (_combinedScheduleInfo.Kind != RecurrenceKind.Once)
             {
                 TxtRecurrence.Text = $"📅  {_combinedScheduleInfo.Describe()}";
                 TxtRecurrence.Visibility = Visibility.Visible;
@@ -753,7 +756,7 @@ namespace CombinedPrintScheduler
             // A recurring schedule re-arms only after this run finishes. Its next time is computed
             // from the finish time, so a long export pushes later runs back instead of queuing
             // overlapping ones.
-            if (_combinedScheduleInfo?.Kind != ScheduleKind.Once &&
+            if (_combinedScheduleInfo?.Kind != RecurrenceKind.Once &&
                 _combinedScheduleCts?.IsCancellationRequested != true)
             {
                 // GetNextRun is given the finish time. If the export overran the next slot, that
