@@ -62,7 +62,7 @@ namespace CombinedPrintScheduler
                 var status = LicenseService.GetOrActivateStatus();
                 switch (status.State)
                 {
-                    case LicenseService.LicenseState.Licensed:
+                    case LicenseService.LicenseState.Active:
                         var acCol = status.IsAutoCADEnabled ? "📐 AutoCAD  ✔" : "📐 AutoCAD  —";
                         var rvCol = status.IsRevitEnabled   ? "🏗 Revit  ✔"   : "🏗 Revit  —";
                         // SetCard collapses the features row and shows the input section, so these
