@@ -69,6 +69,18 @@ namespace CombinedPrintScheduler.Tests
         }
 
         [Fact]
+        public async Task Cancelling_EndsInOperationCanceled()
+        {
+            AddConsole();
+            var dwg = Path.Combine(_dir, "Plan.dwg");
+            File.WriteAllLines(dwg, new[] { "Layout1" });
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+                AutoCADExporter.ExportAllAsync(_acadExe, dwg, Path.Combine(_dir, "out"), "{LayoutName}", "20240315",
+                    new Progress<string>(), new Progress<double>(), new CancellationToken(true)));
+        }
+
+        [Fact]
         public async Task MissingCoreConsole_GivesError()
         {
             var dwg = Path.Combine(_dir, "Plan.dwg");
