@@ -202,16 +202,7 @@ namespace CombinedPrintScheduler.Licensing
         /// <returns>Null on success, otherwise the message to show.</returns>
         public static string? StartTrial()
         {
-            int code;
-            try
-            {
-                code = LexActivator.ActivateTrial();
-            }
-            catch (LexActivatorException ex)
-            {
-                code = ex.Code;
-            }
-
+            int code = StatusOf(LexActivator.ActivateTrial);
             switch (code)
             {
                 case LexStatusCodes.LA_OK:                       return null;
@@ -227,16 +218,7 @@ namespace CombinedPrintScheduler.Licensing
         /// <returns>Null on success, otherwise the message to show.</returns>
         public static string? Deactivate()
         {
-            int code;
-            try
-            {
-                code = LexActivator.DeactivateLicense();
-            }
-            catch (LexActivatorException ex)
-            {
-                code = ex.Code;
-            }
-
+            int code = StatusOf(LexActivator.DeactivateLicense);
             return code == LexStatusCodes.LA_OK
                 ? null
                 : string.Format(Properties.Resources.License_DeactivateError, code);
@@ -245,18 +227,20 @@ namespace CombinedPrintScheduler.Licensing
         // ── Helpers ──
 
         /// <summary>Activates the key already handed to LexActivator; null on success.</summary>
-        private static string? ActivateStoredKey()
+        private static string? ActivateStoredKey() =>
+            ActivationMessage(StatusOf(LexActivator.ActivateLicense));
+
+        /// <summary>The status a LexActivator call returns, or the code of the error it throws.</summary>
+        private static int StatusOf(Func<int> call)
         {
-            int code;
             try
             {
-                code = LexActivator.ActivateLicense();
+                return call();
             }
             catch (LexActivatorException ex)
             {
-                code = ex.Code;
+                return ex.Code;
             }
-            return ActivationMessage(code);
         }
 
         private static string? ActivationMessage(int code)
