@@ -28,15 +28,15 @@ namespace CombinedPrintScheduler.Tests
         public async Task TwoSheets_GiveTwoPdfs()
         {
             var rvt = Path.Combine(_dir, "Tower.rvt");
-            File.WriteAllLines(rvt, new[] { "A101\tGround Floor", "A102\tSection" });
+            File.WriteAllLines(rvt, new[] { "A101\tGround Floor", "A102\tSection 1/2" });
             var outFolder = Path.Combine(_dir, "out");
 
             var result = await Export(rvt, outFolder);
 
             Assert.True(result.Success, result.Error);
-            Assert.Equal(new[] { "A101 - Ground Floor", "A102 - Section" }, result.Sheets);
+            Assert.Equal(new[] { "A101 - Ground Floor", "A102 - Section 1_2" }, result.Sheets);
             Assert.True(File.Exists(Path.Combine(outFolder, "A101_Ground Floor_20240315.pdf")));
-            Assert.True(File.Exists(Path.Combine(outFolder, "A102_Section_20240315.pdf")));
+            Assert.True(File.Exists(Path.Combine(outFolder, "A102_Section 1_2_20240315.pdf")));
             Assert.Equal(2, result.ExportedFiles.Count);
         }
 
