@@ -745,13 +745,17 @@ namespace CombinedPrintScheduler
 
             // The date is read fresh on each run. A recurring schedule with no fixed date value
             // therefore stamps each run with that day's yyyyMMdd, not the day it was scheduled.
+            // The run's token is linked to the schedule's, so Stop cancels this run and cancelling
+            // the schedule cancels it too.
+            _combinedCts = CancellationTokenSource.CreateLinkedTokenSource(
+                _combinedScheduleCts?.Token ?? CancellationToken.None);
             await RunCombinedExportsAsyncInternal(
                 runAcad, runRvt,
                 _sAcadExe, _sRvtExe, _sRvtYear,
                 _sAcadOutFolder, _sRvtOutFolder,
                 _sAcadPattern, _sRvtPattern,
                 GetAcadDate(), GetRvtDate(),
-                _combinedScheduleCts?.Token ?? CancellationToken.None);
+                _combinedCts.Token);
 
             // A recurring schedule re-arms only after this run finishes. Its next time is computed
             // from the finish time, so a long export pushes later runs back instead of queuing
@@ -766,6 +770,7 @@ namespace CombinedPrintScheduler
                 TxtRecurrence.Text =
                     $"📅  {_combinedScheduleInfo.Describe()} • {string.Format(Resources.Log_NextRun, _combinedScheduledTime).TrimStart()}";
                 _combinedCountdownTimer.Start();
+                UpdateCombinedActions();
             }
             else
             {
@@ -1071,9 +1076,8 @@ namespace CombinedPrintScheduler
             _combinedBusy = busy;
             Cursor = busy ? System.Windows.Input.Cursors.AppStarting : null;
             BtnCancelAll.IsEnabled = busy;
-            // Buttons are re-enabled only when work ends. While busy they stay as
-            // SetCombinedBusy's caller left them.
-            if (!busy) UpdateCombinedActions();
+            // The run buttons are disabled while work runs and re-enabled when it ends.
+            UpdateCombinedActions();
         }
 
         private void UpdateCombinedActions()
