@@ -27,7 +27,7 @@ namespace CombinedPrintScheduler
 
         // ── AUTOCAD SHARED STATE ──────────────────────────────────────────────
         private readonly List<DwgFileEntry> _dwgFiles = new List<DwgFileEntry>();
-        private List<(string version, string path, string displayName)> _acadInstallations;
+        private List<(string display, string path, string folder)> _acadInstallations;
         private readonly List<string> _acadPatternTokens = new List<string>
         {
             "{LayoutName}", "_", "{DrawingName}", "_", "{Date}"
@@ -74,9 +74,9 @@ namespace CombinedPrintScheduler
             LoadLocalizedStrings();
             try
             {
-                var iconUri2 = new Uri("pack://application:,,,/app.ico", UriKind.Absolute);
+                var iconUri = new Uri("pack://application:,,,/app.ico", UriKind.Absolute);
                 Icon = System.Windows.Media.Imaging.BitmapFrame.Create(
-                    System.Windows.Application.GetResourceStream(iconUri2).Stream);
+                    System.Windows.Application.GetResourceStream(iconUri).Stream);
             }
             catch { /* icon is cosmetic — ignore if the resource is unavailable */ }
 
@@ -313,8 +313,8 @@ namespace CombinedPrintScheduler
 
             if (_acadInstallations.Count > 0)
             {
-                foreach (var (version, _, _) in _acadInstallations)
-                    CbAcadVersion.Items.Add(version);
+                foreach (var (display, _, _) in _acadInstallations)
+                    CbAcadVersion.Items.Add(display);
 
                 CbAcadVersion.SelectedIndex = 0;
                 TxtAcadPath.Text = _acadInstallations[0].path;
