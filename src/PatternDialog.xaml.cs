@@ -156,16 +156,15 @@ namespace CombinedPrintScheduler
                 Cursor          = System.Windows.Input.Cursors.Hand,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            // Index captured at build time. Every removal is followed by RefreshChips, so no stale
-            // chip survives to remove the wrong item.
-            int idx = index;
             rmBtn.MouseEnter += (s, _) => ((Button)s).Foreground =
                 new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(244, 71, 71));
             rmBtn.MouseLeave += (s, _) => ((Button)s).Foreground =
                 new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(85, 85, 85));
-            rmBtn.Click += (s, _) => { _tokens.RemoveAt(idx); RefreshChips(); };
+            // Index captured at build time. Every removal is followed by RefreshChips, so no stale
+            // chip survives to remove the wrong item.
+            rmBtn.Click += (s, _) => { _tokens.RemoveAt(index); RefreshChips(); };
 
             panel.Children.Add(txt);
             panel.Children.Add(rmBtn);
